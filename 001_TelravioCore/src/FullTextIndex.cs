@@ -8,6 +8,7 @@ using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Util;
 using Telravio.Core.Util;
 
 namespace Telravio.Core
@@ -100,7 +101,7 @@ namespace Telravio.Core
             /// <param name="df">Lucene-measured document frequency</param>
             public TermInfo(Lucene.Net.Index.Term t, int df)
             {
-                term = t.Text();
+                term = t.Text;
                 freq = df;
             }
             /// <summary>
@@ -290,11 +291,11 @@ namespace Telravio.Core
                     // the Flush call after the loop ends.
                     Flush();
                     doc = new Document();
-                    doc.Add(Lucene.Net.Documents.Field.Keyword("_id", imgid.ToString()));
-                    doc.Add(Lucene.Net.Documents.Field.Keyword("_coll", Number.ToIndex(imgid.CollectionID)));
-                    doc.Add(Lucene.Net.Documents.Field.Keyword("_owner", Number.ToIndex(userid)));
-                    doc.Add(Lucene.Net.Documents.Field.Keyword("_created", DateTools.DateToString(created, DateTools.Resolution.DAY)));
-                    doc.Add(Lucene.Net.Documents.Field.Keyword("_modified", DateTools.DateToString(modified, DateTools.Resolution.DAY)));
+                    doc.Add(new StringField("_id", imgid.ToString(), Lucene.Net.Documents.Field.Store.YES));
+                    doc.Add(new StringField("_coll", Number.ToIndex(imgid.CollectionID), Lucene.Net.Documents.Field.Store.YES));
+                    doc.Add(new StringField("_owner", Number.ToIndex(userid), Lucene.Net.Documents.Field.Store.YES));
+                    doc.Add(new StringField("_created", DateTools.DateToString(created, DateResolution.DAY), Lucene.Net.Documents.Field.Store.YES));
+                    doc.Add(new StringField("_modified", DateTools.DateToString(modified, DateResolution.DAY), Lucene.Net.Documents.Field.Store.YES));
                     last = imgid;
                     alldata = new StringBuilder();
                 }
@@ -305,11 +306,11 @@ namespace Telravio.Core
                 }
 				// The sentinels int.MinValue and int.MaxValue mean no date bound, so no range
 				// field is added for them.
-				if (notBefore != int.MinValue) doc.Add(Lucene.Net.Documents.Field.Keyword(name + "__start", Number.ToIndex(notBefore)));
-				if (notAfter != int.MaxValue) doc.Add(Lucene.Net.Documents.Field.Keyword(name + "__end", Number.ToIndex(notAfter)));
-				if (origVal != null && origVal.Length > 0) doc.Add(Lucene.Net.Documents.Field.Text(name + "__origval", origVal));
+				if (notBefore != int.MinValue) doc.Add(new StringField(name + "__start", Number.ToIndex(notBefore), Lucene.Net.Documents.Field.Store.YES));
+				if (notAfter != int.MaxValue) doc.Add(new StringField(name + "__end", Number.ToIndex(notAfter), Lucene.Net.Documents.Field.Store.YES));
+				if (origVal != null && origVal.Length > 0) doc.Add(new TextField(name + "__origval", origVal, Lucene.Net.Documents.Field.Store.YES));
                 
-				doc.Add(new Lucene.Net.Documents.Field(name, text, true, true, true, true));
+				doc.Add(new Lucene.Net.Documents.Field(name, text, TextWithVectors));
             }
             public void Flush()
             {
@@ -317,7 +318,7 @@ namespace Telravio.Core
                 {
                     // Only keyword-searchable values go into "_all", and the field is left out
                     // when nothing was gathered.
-                    if (alldata.Length > 0) doc.Add(new Lucene.Net.Documents.Field("_all", alldata.ToString(), true, true, true, true));
+                    if (alldata.Length > 0) doc.Add(new Lucene.Net.Documents.Field("_all", alldata.ToString(), TextWithVectors));
                     writer.AddDocument(doc);
                 }
             }
@@ -408,14 +409,14 @@ ORDER BY FieldData.ImageID,FieldData.ID");
             while (Directory.Exists(tmppath));
             Directory.CreateDirectory(tmppath);
             Console.WriteLine("Indexing into {0}", tmppath);
-            IndexWriter writer = new IndexWriter(tmppath, new StandardAnalyzer(), true);
+            IndexWriter writer = new IndexWriter(Lucene.Net.Store.FSDirectory.Open(tmppath), new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.CREATE });
 
             DBConnection conn = DBConnector.GetConnection();
             try { IndexDocuments(conn, writer, coll, DateTime.MinValue); }
             finally { if (conn != null) conn.Dispose(); }
 
-            writer.Optimize();
-            writer.Close();
+            writer.ForceMerge(1);
+            writer.Dispose();
 
             // The finished index is moved to the next number to make it live; only after that are
             // lastindexed written and older copies deleted.
@@ -444,7 +445,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
                 // A missing or unparseable timestamp, or an index that can't be opened, falls back
                 // to a full rebuild.
                 lastindex = new DateTime(long.Parse(p.Get("lastindexed", null)));
-                reader = IndexReader.Open(GetCurrentIndexPath(coll.PhysicalResourcePathRoot));
+                reader = DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(GetCurrentIndexPath(coll.PhysicalResourcePathRoot)));
             }
             catch 
             {
@@ -460,20 +461,24 @@ ORDER BY FieldData.ImageID,FieldData.ID");
                 q.AddParam("lastindex", lastindex);
                 int c = 0;
                 int[] modified = conn.TableToArray(conn.SelectQuery(q));
+                // Deletes go through the writer; the reader only counts the documents removed.
+                IndexWriter writer = new IndexWriter(Lucene.Net.Store.FSDirectory.Open(GetCurrentIndexPath(coll.PhysicalResourcePathRoot)), new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48)) { OpenMode = OpenMode.APPEND });
                 if (modified != null) 
                 {
                     // Every modified image is deleted from the index first and then reindexed
                     // below, because Lucene documents can't be updated in place.
-                    foreach (int i in modified) c += reader.Delete(new Term("_id", (new ImageIdentifier(i, coll.ID)).ToString()));
+                    foreach (int i in modified) 
+                    {
+                        Term t = new Term("_id", (new ImageIdentifier(i, coll.ID)).ToString());
+                        c += reader.DocFreq(t);
+                        writer.DeleteDocuments(t);
+                    }
                 }
-                // The reader has to be closed before an IndexWriter is opened on the same
-                // directory, to release its delete lock.
-                reader.Close();
+                reader.Dispose();
                 Console.WriteLine("Removed {0} documents", c);
-                IndexWriter writer = new IndexWriter(GetCurrentIndexPath(coll.PhysicalResourcePathRoot), new StandardAnalyzer(), false);
                 IndexDocuments(conn, writer, coll, lastindex);
-                writer.Optimize();
-                writer.Close();
+                writer.ForceMerge(1);
+                writer.Dispose();
             }
             p.Set("lastindexed", date.Ticks.ToString());
         }
@@ -488,9 +493,9 @@ ORDER BY FieldData.ImageID,FieldData.ID");
             {
                 // Any failure is logged and returns null, so callers receive null rather than an
                 // exception.
-                if (collections.Length == 1) return IndexReader.Open(GetCurrentIndexPath(collections[0].PhysicalResourcePathRoot));
+                if (collections.Length == 1) return DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(GetCurrentIndexPath(collections[0].PhysicalResourcePathRoot)));
                 ArrayList arlist = new ArrayList(collections.Length);
-                foreach (Collection c in collections) arlist.Add(IndexReader.Open(GetCurrentIndexPath(c.PhysicalResourcePathRoot)));
+                foreach (Collection c in collections) arlist.Add(DirectoryReader.Open(Lucene.Net.Store.FSDirectory.Open(GetCurrentIndexPath(c.PhysicalResourcePathRoot))));
                 return new MultiReader((IndexReader[])arlist.ToArray(typeof(IndexReader)));
             }
             catch (Exception e) 
@@ -530,17 +535,18 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 			if (field == null || field.Length == 0) return null;
 			IndexReader r = GetIndexReader();
 		    ArrayList frequencies = new ArrayList();
-			TermEnum termenum = r.Terms();
-			while (termenum.Next()) 
+			Terms terms = MultiFields.GetTerms(r, field);
+			TermsEnum termenum = terms == null ? TermsEnum.EMPTY : terms.GetEnumerator();
+			while (termenum.MoveNext()) 
 			{
-				Term t = termenum.Term();
-				string text = t.Text();
+				Term t = new Term(field, termenum.Term);
+				string text = t.Text;
                 // Terms shorter than three characters and the junk words are dropped.
                 if (text.Length < 3 || (junkwords != null && junkwords.ContainsKey(text))) { }
-				else if (field == t.Field()) frequencies.Add(new TermInfo(t, termenum.DocFreq()));
+				else if (field == t.Field) frequencies.Add(new TermInfo(t, termenum.DocFreq));
 			}
 			frequencies.Sort();
-            r.Close();
+            r.Dispose();
 			// Takes the last numterms entries, which are the highest frequencies, still in
 			// ascending order; e.g. with 10 terms and numterms 3 this is GetRange(7, 3).
 			return (TermInfo[])frequencies.GetRange(Math.Max(frequencies.Count - numterms, 0), Math.Min(numterms, frequencies.Count)).ToArray(typeof(TermInfo));
@@ -567,8 +573,8 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 			foreach (TermLimit tl in limits) 
 			{
 				ArrayList docids = new ArrayList();
-				TermDocs docs = r.TermDocs(new Term(tl.Field, tl.Term));
-				while(docs.Next()) docids.Add(docs.Doc());
+				DocsEnum docs = MultiFields.GetTermDocsEnum(r, MultiFields.GetLiveDocs(r), tl.Field, new BytesRef(tl.Term));
+				while(docs != null && docs.NextDoc() != DocIdSetIterator.NO_MORE_DOCS) docids.Add(docs.DocID);
 				if (init) 
 				{ 
 					ids = (int[])docids.ToArray(typeof(int));
@@ -585,10 +591,12 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 			{
 				// Needs term vectors stored for the field; documents without one are skipped.
 				// Counts are documents per term, not occurrences.
-				TermFreqVector vec = r.GetTermFreqVector(id, field);
+				Terms vec = r.GetTermVector(id, field);
 				if (vec == null) continue;
-                foreach (string t in vec.GetTerms()) 
+				TermsEnum vecterms = vec.GetEnumerator();
+                while (vecterms.MoveNext()) 
 				{
+					string t = vecterms.Term.Utf8ToString();
 					if (terms.ContainsKey(t)) terms[t] = (int)terms[t] + 1;
 					else terms.Add(t, 1);
 				}
@@ -599,7 +607,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 
 			foreach (string key in terms.Keys) frequencies.Add(new TermInfo(key, (int)terms[key]));
 			frequencies.Sort();
-            r.Close();
+            r.Dispose();
 			return (TermInfo[])frequencies.GetRange(Math.Max(frequencies.Count - numterms, 0), Math.Min(numterms, frequencies.Count)).ToArray(typeof(TermInfo));
 		}
 
