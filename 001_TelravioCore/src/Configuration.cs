@@ -70,6 +70,8 @@ namespace Telravio.Core
 		{
 			try
 			{
+				// lets the writer finish before the file is read
+				System.Threading.Thread.Sleep(200);
 				Load();
 			}
 			catch (IOException)

@@ -597,6 +597,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
                 while (vecterms.MoveNext()) 
 				{
 					string t = vecterms.Term.Utf8ToString();
+					if (junkwords != null && junkwords.ContainsKey(t)) continue;
 					if (terms.ContainsKey(t)) terms[t] = (int)terms[t] + 1;
 					else terms.Add(t, 1);
 				}
@@ -619,6 +620,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 	    public static void Initialize()
 	    {
 		    ScheduleFullTextIndexCheckAndUpdateTask();
+		    ScheduleFullTextIndexRebuildTask();
 		    Configuration.Instance.OnChange += new OnConfigurationChangeDelegate(Configuration_OnChange);
 	    }
 	

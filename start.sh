@@ -1,0 +1,21 @@
+#!/bin/bash
+# Starts Telravio: installs what is missing, starts MariaDB (loading the schema into a new
+# database), builds, then starts the FastCGI server and nginx and prints the address.
+set -e
+cd "$(dirname "$0")"
+need=""
+for p in mono-complete mariadb-server nginx-light mono-fastcgi-server4; do
+	dpkg -s $p >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+	apt-get update -q
+	DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need
+fi
+service mariadb start
+mysql -e "CREATE DATABASE IF NOT EXISTS telravio;
+	CREATE USER IF NOT EXISTS 'u'@'localhost' IDENTIFIED BY 'telravio';
+	CREATE USER IF NOT EXISTS 'u'@'127.0.0.1' IDENTIFIED BY 'telravio';
+	GRANT ALL ON telravio.* TO 'u'@'localhost', 'u'@'127.0.0.1';"
+mysql telravio -e "SELECT 1 FROM Users LIMIT 1" >/dev/null 2>&1 || mysql telravio < 001_TelravioCore/schema.sql
+dotnet build Telravio.slnx -nologo -v q
+if [ -f 002_Telravio/start-site.sh ]; then bash 002_Telravio/start-site.sh; fi
