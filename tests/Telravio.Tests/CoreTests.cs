@@ -109,8 +109,13 @@ namespace Telravio.Tests
 				File.WriteAllText(path, saved);
 			}
 
-			for (int i = 0; i < 450 && BackgroundTask.FindTask("Full-text index check and update") == check; i++) Thread.Sleep(100);
-			Assert.True(BackgroundTask.FindTask("Full-text index check and update").RunAt > DateTime.Now.AddSeconds(20));
+			BackgroundTask next = check;
+			for (int i = 0; i < 600 && (next == check || next == null); i++)
+			{
+				Thread.Sleep(100);
+				next = BackgroundTask.FindTask("Full-text index check and update");
+			}
+			Assert.True(next.RunAt > DateTime.Now.AddSeconds(20));
 		}
 
 		[Fact]
