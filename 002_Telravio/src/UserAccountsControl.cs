@@ -260,7 +260,7 @@ namespace Telravio
 				//
 				newuser = false;
 				QueryUserPatterns(false);
-				QueryUsers(login.Substring(0,1));
+				QueryUsers(login.Length > 0 ? login.Substring(0,1) : "");
 			}
 			else
 			{

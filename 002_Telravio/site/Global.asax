@@ -1,0 +1,1 @@
+<%@ Application Inherits="Telravio.Global" Language="C#" %>
