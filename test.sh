@@ -8,7 +8,7 @@ bash start.sh || exit 1
 if ! (exec 3<>/dev/tcp/127.0.0.1/25) 2>/dev/null; then
 	python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:25 >/tmp/telravio-smtp.log 2>&1 &
 fi
-dotnet test tests/Telravio.Tests/Telravio.Tests.csproj -nologo 2>&1 | tee /tmp/telravio-test.log
+LANG=en_US.UTF-8 dotnet test tests/Telravio.Tests/Telravio.Tests.csproj -nologo 2>&1 | tee /tmp/telravio-test.log
 rc=${PIPESTATUS[0]}
 passed=$(grep -oE 'Passed: +[0-9]+' /tmp/telravio-test.log | tail -1 | grep -oE '[0-9]+')
 failed=$(grep -oE 'Failed: +[0-9]+' /tmp/telravio-test.log | tail -1 | grep -oE '[0-9]+')

@@ -5,7 +5,8 @@ set -e
 dir=$(cd "$(dirname "$0")" && pwd)
 pidfile=/tmp/telravio-fastcgi.pid
 if [ -f $pidfile ]; then kill "$(cat $pidfile)" 2>/dev/null || true; rm -f $pidfile; sleep 1; fi
-fastcgi-mono-server4 /applications=/:"$dir/site" /socket=tcp:127.0.0.1:9000 >/tmp/telravio-fastcgi.log 2>&1 &
+# Mono takes the culture from LANG; the site's settings use en-US (web.config), also outside requests.
+LANG=en_US.UTF-8 fastcgi-mono-server4 /applications=/:"$dir/site" /socket=tcp:127.0.0.1:9000 >/tmp/telravio-fastcgi.log 2>&1 &
 echo $! >$pidfile
 if [ -f /tmp/telravio-nginx.pid ]; then nginx -p "$dir/" -c "$dir/nginx.conf" -s stop 2>/dev/null || true; sleep 1; fi
 nginx -p "$dir/" -c "$dir/nginx.conf"

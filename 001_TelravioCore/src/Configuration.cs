@@ -52,6 +52,7 @@ namespace Telravio.Core
 			watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
 			watcher.Changed += new FileSystemEventHandler(FileChanged);
 			watcher.Created += new FileSystemEventHandler(FileChanged);
+			watcher.Renamed += new RenamedEventHandler(FileChanged);
 			watcher.EnableRaisingEvents = true;
 		}
 
