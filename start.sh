@@ -18,4 +18,4 @@ mysql -e "CREATE DATABASE IF NOT EXISTS telravio;
 	GRANT ALL ON telravio.* TO 'u'@'localhost', 'u'@'127.0.0.1';"
 mysql telravio -e "SELECT 1 FROM Users LIMIT 1" >/dev/null 2>&1 || mysql telravio < 001_TelravioCore/schema.sql
 dotnet build Telravio.slnx -nologo -v q
-if [ -f 002_Telravio/start-site.sh ]; then bash 002_Telravio/start-site.sh; fi
+bash 002_Telravio/start-site.sh

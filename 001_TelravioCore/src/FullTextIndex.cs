@@ -543,7 +543,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 				string text = t.Text;
                 // Terms shorter than three characters and the junk words are dropped.
                 if (text.Length < 3 || (junkwords != null && junkwords.ContainsKey(text))) { }
-				else if (field == t.Field) frequencies.Add(new TermInfo(t, termenum.DocFreq));
+				else frequencies.Add(new TermInfo(t, termenum.DocFreq));
 			}
 			frequencies.Sort();
             r.Dispose();
