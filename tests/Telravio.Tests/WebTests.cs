@@ -156,13 +156,19 @@ namespace Telravio.Tests
 				b.Post("", b.Find(">rita<", "$pw"), choice, b.Find(">rita<", "SetPasswordTextBox"), password, b.Find(">rita<", "Change password"), "Change password",
 					email ? b.Find(">rita<", "EmailPasswordCheckBox") : "x", "on");
 			};
-			reset("SetPasswordRadioButton", "first1", false);
-			Assert.EndsWith("/UserAccounts.aspx", new Browser().SignIn("rita", "first1").Url);
+			Func<string> mailed = delegate
+			{
+				MatchCollection mails = Regex.Matches(File.ReadAllText("/tmp/telravio-smtp.log"), "To: <rita@localhost>(?s:.*?)set to: ([^\\s']+)");
+				return mails[mails.Count - 1].Groups[1].Value;
+			};
+			reset("SetPasswordRadioButton", "Gr\u00fcn-7", true);
+			// The sink writes the mail's bytes escaped: the password must have gone out in UTF-8.
+			Assert.Equal("Gr\\xc3\\xbcn-7", mailed());
+			Assert.EndsWith("/UserAccounts.aspx", new Browser().SignIn("rita", "Gr\u00fcn-7").Url);
 			reset("AutogeneratePasswordRadioButton", "", true);
-			MatchCollection mails = Regex.Matches(File.ReadAllText("/tmp/telravio-smtp.log"), "To: <rita@localhost>(?s:.*?)set to: ([^\\s']+)");
-			string generated = mails[mails.Count - 1].Groups[1].Value;
+			string generated = mailed();
 			Assert.EndsWith("/UserAccounts.aspx", new Browser().SignIn("rita", generated).Url);
-			Assert.EndsWith("/Login.aspx", new Browser().SignIn("rita", "first1").Url);
+			Assert.EndsWith("/Login.aspx", new Browser().SignIn("rita", "Gr\u00fcn-7").Url);
 			reset("RemovePasswordRadioButton", "", false);
 			Assert.EndsWith("/Login.aspx", new Browser().SignIn("rita", generated).Url);
 		}
