@@ -103,8 +103,8 @@ namespace Telravio.Tests
 				// replaced as editors and sed -i do, in the settings' own time format
 				File.WriteAllText(path + ".new", saved.Replace("fullindex.days=0", "fullindex.days=3").Replace("2:00 AM", "4:30 AM"));
 				File.Replace(path + ".new", path, null);
-				for (int i = 0; i < 100 && BackgroundTask.FindTask("Full-text index rebuild") == rebuild; i++) Thread.Sleep(100);
-				rebuild = BackgroundTask.FindTask("Full-text index rebuild");
+				// waits for the requeue that reads the new file; change events of earlier writes may come first
+				for (int i = 0; i < 100 && ((rebuild = BackgroundTask.FindTask("Full-text index rebuild")) == null || rebuild.RunAt.DayOfWeek != DayOfWeek.Wednesday); i++) Thread.Sleep(100);
 				Assert.Equal(DayOfWeek.Wednesday, rebuild.RunAt.DayOfWeek);
 				Assert.Equal(new TimeSpan(4, 30, 0), rebuild.RunAt.TimeOfDay);
 			}
