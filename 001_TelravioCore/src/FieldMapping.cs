@@ -123,7 +123,7 @@ namespace Telravio.Core
 				if (mapping.ContainsKey(sf.Name)) 
 					if ((mapping[sf.Name] == null)) 
 						foreach(Field tf in targetfields)
-							if (sf.DCName != null && String.Compare(sf.DCName, tf.DCName, true) == 0) 
+							if (sf.DCName != null && sf.DCName.Length > 0 && String.Compare(sf.DCName, tf.DCName, true) == 0) 
 							{
 								mapping[sf.Name] = tf.Name; 
 								break;

@@ -413,6 +413,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 
             DBConnection conn = DBConnector.GetConnection();
             try { IndexDocuments(conn, writer, coll, DateTime.MinValue); }
+            catch { writer.Rollback(); Directory.Delete(tmppath, true); throw; }
             finally { if (conn != null) conn.Dispose(); }
 
             writer.ForceMerge(1);
@@ -452,6 +453,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
                 RebuildIndex(coll);
                 return;
             }
+            using (reader)
             using (DBConnection conn = DBConnector.GetConnection()) 
             {
                 Query q = new Query(conn, 
@@ -476,7 +478,8 @@ ORDER BY FieldData.ImageID,FieldData.ID");
                 }
                 reader.Dispose();
                 Console.WriteLine("Removed {0} documents", c);
-                IndexDocuments(conn, writer, coll, lastindex);
+                try { IndexDocuments(conn, writer, coll, lastindex); }
+                catch { writer.Rollback(); throw; }
                 writer.ForceMerge(1);
                 writer.Dispose();
             }
@@ -534,6 +537,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
         {
 			if (field == null || field.Length == 0) return null;
 			IndexReader r = GetIndexReader();
+			if (r == null) return null;
 		    ArrayList frequencies = new ArrayList();
 			Terms terms = MultiFields.GetTerms(r, field);
 			TermsEnum termenum = terms == null ? TermsEnum.EMPTY : terms.GetEnumerator();
@@ -564,6 +568,7 @@ ORDER BY FieldData.ImageID,FieldData.ID");
         {
 			if (field == null || field.Length == 0) return null;
 			IndexReader r = GetIndexReader();
+			if (r == null) return null;
             ArrayList frequencies = new ArrayList();
 			int[] ids = null;
 
@@ -584,7 +589,11 @@ ORDER BY FieldData.ImageID,FieldData.ID");
 			}
 			// Null means no limits were given; an empty array means the limits matched no
 			// documents.
-			if (ids == null) return null;
+			if (ids == null)
+			{
+				r.Dispose();
+				return null;
+			}
 
 			Hashtable terms = new Hashtable();
 			foreach (int id in ids) 

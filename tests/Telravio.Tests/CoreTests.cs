@@ -70,6 +70,14 @@ namespace Telravio.Tests
 				Assert.Equal(0, r.DocFreq(new Term("title", "old")));
 				Assert.Equal(1, r.DocFreq(new Term("title", "new")));
 			}
+
+			// an update that fails on a row the database can't hand over leaves the index to the next update
+			TestData.AddImage(c, 4, 1, DateTime.Now.AddSeconds(2), "Title", "fourth");
+			TestData.Sql("UPDATE Images SET Created='0000-00-00' WHERE CollectionID={p0} AND ID=4", c.ID);
+			Assert.ThrowsAny<Exception>(() => new FullTextIndex(c).UpdateIndex());
+			TestData.Sql("UPDATE Images SET Created=Modified WHERE CollectionID={p0} AND ID=4", c.ID);
+			new FullTextIndex(c).UpdateIndex();
+			using (IndexReader r = Open(c)) Assert.Equal(1, r.DocFreq(new Term("title", "fourth")));
 		}
 
 		[Fact]
@@ -80,6 +88,8 @@ namespace Telravio.Tests
 			TestData.AddImage(c, 2, 1, DateTime.Now, "Title", "red house from");
 			TestData.AddImage(c, 3, 1, DateTime.Now, "Title", "blue barn red from");
 			FullTextIndex fti = new FullTextIndex(c);
+			Assert.Null(fti.GetHighFrequencyTerms(2, "title"));
+			Assert.Null(fti.GetHighFrequencyTerms(FullTextIndex.JunkWords, 5, "title", new FullTextIndex.TermLimit("title", "barn")));
 			fti.RebuildIndex();
 			Assert.Equal(new[] { "barn", "red" }, fti.GetHighFrequencyTerms(2, "title").Select(t => t.Term));
 			FullTextIndex.TermInfo[] limited = fti.GetHighFrequencyTerms(FullTextIndex.JunkWords, 5, "title", new FullTextIndex.TermLimit("title", "barn"));
@@ -142,7 +152,10 @@ namespace Telravio.Tests
 			Assert.Equal("Date::end", again.GetMapping("xyzzy"));
 			Assert.Equal(";", again.GetSetting("separator"));
 
-			FieldMapping fromcollection = new FieldMapping(TestData.NewCollection(), target);
+			// fields without a DC name, stored as empty, are matched by name
+			Collection source = TestData.NewCollection();
+			TestData.Sql("UPDATE FieldDefinitions SET DCName='' WHERE DCName IS NULL AND CollectionID IN ({p0},{p1})", source.ID, target.ID);
+			FieldMapping fromcollection = new FieldMapping(source, target);
 			Assert.Equal(new[] { "Creator", "Date", "Notes", "Title" }, fromcollection.SourceFields.Select(fromcollection.GetMapping));
 		}
 	}
