@@ -64,15 +64,15 @@ namespace Telravio
 		/// <summary>
 		/// The label string to write when IsAdmin is true.
 		/// </summary>
-		private static string yesmessage = null;
+		private string yesmessage = null;
 		/// <summary>
 		/// The label string to write when IsAdmin is false.
 		/// </summary>
-		private static string nomessage = null;
+		private string nomessage = null;
 		/// <summary>
 		/// The message to display when the delete button is pressed.
 		/// </summary>
-		private static string confirmdeletemessage = null;
+		private string confirmdeletemessage = null;
 		
 		private DataGridItem GetDataGridItem(System.Web.UI.Control control)
 		{
@@ -108,9 +108,9 @@ namespace Telravio
 			FirstLetterRepeater.DataSource = users;
 			FirstLetterRepeater.DataBind();
 			
-			// Query all users whose name begins with the user pattern
-			if (queryusers && (users != null) && users.Length>0)
-				QueryUsers(users[0]);
+			// Query all users whose name begins with the user pattern, or all users (none) without one
+			if (queryusers)
+				QueryUsers((users != null) && users.Length>0 ? users[0] : "");
 		}
 
 		/// <summary>
@@ -253,7 +253,12 @@ namespace Telravio
 						user.Administrator = admin;
 					user.Update();
 				}
-				catch (CoreException err) {}
+				catch (CoreException err)
+				{
+					// The new user's row stays open with what was typed
+					ShowError("UserCreationFailed", "User creation failed.");
+					return;
+				}
 				
 				//
 				// Refresh our queries, so that we include the added username in the loginpatterns
@@ -279,7 +284,12 @@ namespace Telravio
 						user.Administrator = admin;
 					user.Update();
 				}
-				catch (CoreException err) {}
+				catch (CoreException err)
+				{
+					// The row stays in edit mode with what was typed
+					ShowError("UserUpdateFailed", "User update failed.");
+					return;
+				}
 			}
 
 			//

@@ -134,9 +134,14 @@ namespace Telravio.Tests
 		{
 			TestData.Sql("DELETE FROM Users WHERE Login='eve'");
 			Browser b = Admin().Click("", "Add new user");
+			// a login that is taken fails, says so and keeps the row open for another try
+			b.Post(b.Find("", "Save"), b.Find("", "LoginTextBox"), "admin");
+			Assert.Contains("User creation failed.", b.Html);
 			b.Post(b.Find("", "Save"), b.Find("", "LoginTextBox"), "eve", b.Find("", "FirstNameTextBox"), "Eve", b.Find("", "LastNameTextBox"), "Smith", b.Find("", "EmailTextBox"), "eve@localhost");
 			Assert.Contains("<td>eve</td><td>Eve Smith</td><td>eve@localhost</td><td>No</td>", b.Html);
 			b.Click(">eve<", "Edit");
+			b.Post(b.Find("", "Save"), b.Find("", "LoginTextBox"), "admin");
+			Assert.Contains("User update failed.", b.Html);
 			b.Post(b.Find("", "Save"), b.Find("", "LoginTextBox"), "eve", b.Find("", "FirstNameTextBox"), "Evelyn", b.Find("", "LastNameTextBox"), "Smith", b.Find("", "AdminCheckBox"), "on");
 			Assert.Contains("<td>eve</td><td>Evelyn Smith</td><td>eve@localhost</td><td>Yes</td>", b.Html);
 			Assert.Contains("confirm('Are you sure you want to delete this user?')", b.Html);

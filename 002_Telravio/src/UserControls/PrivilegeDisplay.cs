@@ -49,10 +49,12 @@ namespace Telravio.UserControls
 				else
 					usergroupids = new int[0];
 				
-				ArrayList items = new ArrayList(users.Length + usergroups.Length);
+				ArrayList items = new ArrayList(userids.Length + usergroupids.Length);
 					
-				items.AddRange(usergroups);
-				items.AddRange(users);
+				if (usergroups != null)
+					items.AddRange(usergroups);
+				if (users != null)
+					items.AddRange(users);
 				
 				this.AccessControlGrid.DataSource = items;		
 				this.AccessControlGrid.DataBind();

@@ -152,7 +152,7 @@ namespace Telravio.UserControls
 						if ((this.relevant & privilege) == privilege)
 							cnt++;
 					}
-					if (j >= 32)
+					if (cnt < i)
 						throw new System.Exception("Inconsistent relevant privileges");
 							
 					if (deny.Checked)
